@@ -55,17 +55,17 @@ namespace BLAM.Core
         public ConfigManager()
         {
             // Fallback log used while the real logger does not exist yet.
-            defaultLogFile = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\" + defaultLogFile;
+            defaultLogFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), defaultLogFile);
 
             // Open Configuration file
             INSTALLATION_PATH = AppDomain.CurrentDomain.BaseDirectory;
-            ConfigFile = INSTALLATION_PATH + "\\blam.config";
+            ConfigFile = Path.Combine(INSTALLATION_PATH, "blam.config");
             // Must run before the logger is created, because the logger needs
             // DELETE_OLDER_THAN_DAYS and LOGGER_LEVEL from the file. Read errors here therefore go
             // to DefaultLog.
             OpenFile(ConfigFile,true);
 
-            logger = new Logger(INSTALLATION_PATH + @"\logs\", DELETE_OLDER_THAN_DAYS, VERSION, LOGGER_LEVEL);
+            logger = new Logger(Path.Combine(INSTALLATION_PATH, "logs"), DELETE_OLDER_THAN_DAYS, VERSION, LOGGER_LEVEL);
             logger.log("INFO","ConfigManager initialized successfully",0);
         }
 
