@@ -228,13 +228,11 @@ namespace BLAM.Core
                     {
                         bool isValid = false;
                         // Ordinal 5 is execDataAfter, following the SELECT order. Both "9:05" and
-                        // "23:59" match, while "24:00" does not. The first mismatch stops reading,
-                        // so rows after it are dropped and rows before it are kept.
+                        // "23:59" match, while "24:00" does not. A mismatch skips only its own row.
                         if (!Regex.IsMatch(resultSet.GetString(5), @"^(2[0-3]|[01]?[0-9]):([0-5]?[0-9])$", RegexOptions.ECMAScript))
                         {
                             isValid = true;
                             cm.logger.log("ERROR", "The option 'Execute only after' for " + resultSet.GetString(8) + " element is not a valid format. Expected (HH:mm) 24-hour format", 0);
-                            break;
                         }
                         if (!isValid)
                         {
@@ -295,8 +293,6 @@ namespace BLAM.Core
         {
             cm.logger.log("DEBUG", "start GetTimeValuesValidator", 0);
             DateTime dataReadTop = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day);
-            dataReadTop = dataReadTop.AddHours(double.Parse(dataAfterList[cont].Substring(0, 2)));
-            dataReadTop = dataReadTop.AddMinutes(double.Parse(dataAfterList[cont].Substring(3, 2)));
             DateTime numDayToSync, currentTimestamp;
             numDayToSync = currentTimestamp = DateTime.Now;
             DayOfWeek dayWeekToSync, dayWeekToday;
@@ -307,6 +303,8 @@ namespace BLAM.Core
             bool synchronizeValid = false;
             try
             {
+                dataReadTop = dataReadTop.AddHours(double.Parse(dataAfterList[cont].Substring(0, 2)));
+                dataReadTop = dataReadTop.AddMinutes(double.Parse(dataAfterList[cont].Substring(3, 2)));
                 // An element never run before is treated as due. Now is substituted so the parse
                 // below succeeds, which makes the interval about 0.
                 if (lastExectList[cont] == "")

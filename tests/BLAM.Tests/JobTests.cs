@@ -155,6 +155,20 @@ namespace BLAM.Tests
         }
 
         [Fact]
+        public void ABadStartTimeSkipsOnlyItsOwnElement()
+        {
+            Start();
+            cm.LICENSED = true;
+            AddElement(1, "Packages linked to this element", "Days", "1", "25:00", "", "Any", "Any", 10);
+            AddElement(2, "Packages linked to this element", "Days", "1", "9:05", "", "Any", "Any", 11);
+            AddElement(3, "Packages linked to this element", "Days", "1", currentHour, "", "Any", "Any", 12);
+
+            bla.GetGUIDsToSync(dbm);
+
+            Assert.Equal(new[] { "object-12" }, Read(cm.MQ_BASELINE_QUEUE_NAME, 2));
+        }
+
+        [Fact]
         public void LogPullerMessagesAreForwardedAndBadOnesLogged()
         {
             Start();
