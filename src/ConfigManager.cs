@@ -74,7 +74,7 @@ namespace BLAM.Core
             try
             {
                 string line;
-                StreamReader r = new StreamReader(file);
+                using StreamReader r = new StreamReader(file);
                 line = r.ReadLine();
                 while (line != null)
                 {
@@ -231,7 +231,7 @@ namespace BLAM.Core
             // OldConfig lines
             foreach (string line in oldConfigFile)
             {
-                if (!line.Equals("") && !line.StartsWith("#"))
+                if (!line.Trim().Equals("") && !line.Trim().StartsWith("#"))
                 {
                     string parameter = null;
                     string value = null;

@@ -42,7 +42,7 @@ namespace BLAM.Tests
             string folder = Directory.CreateTempSubdirectory().FullName;
             string oldFile = Path.Combine(folder, "old.config");
             string newFile = Path.Combine(folder, "new.config");
-            File.WriteAllLines(oldFile, new[] { "# old", "MQ_PORT = 5673", "GONE = 1" });
+            File.WriteAllLines(oldFile, new[] { "# old", "  # indented", "   ", "MQ_PORT = 5673", "GONE = 1" });
             File.WriteAllLines(newFile, new[] { "  # template", "MQ_PORT = 5672", "  MQ_HOSTNAME = localhost" });
 
             ConfigManager.CopyData(oldFile, newFile);
