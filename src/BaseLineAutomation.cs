@@ -285,9 +285,9 @@ namespace BLAM.Core
         }
 
         /// <summary>
-        /// Decides whether element cont is due now and returns false on any exception. The
-        /// Substring calls read the hour at positions 0-1 and the minutes at positions 3-4, so
-        /// "HH:mm" is expected. For example, "09:30" gives today at 09:30.
+        /// Decides whether element cont is due now and returns false on any exception. The hour
+        /// and the minutes are read on either side of the ':', so "H:m" is read as well as
+        /// "HH:mm". For example, "09:30" and "9:30" give today at 09:30.
         /// </summary>
         private bool TimeValidator(List<string> dataAfterList, List<string> lastExectList, List<string> execUnitsList, List<string> execEveryList, List<string> dayOfWeekList, List<string> dayOfMonthList, int cont)
         {
@@ -303,14 +303,14 @@ namespace BLAM.Core
             bool synchronizeValid = false;
             try
             {
-                dataReadTop = dataReadTop.AddHours(double.Parse(dataAfterList[cont].Substring(0, 2)));
-                dataReadTop = dataReadTop.AddMinutes(double.Parse(dataAfterList[cont].Substring(3, 2)));
+                dataReadTop = dataReadTop.AddHours(double.Parse(dataAfterList[cont].Split(':')[0]));
+                dataReadTop = dataReadTop.AddMinutes(double.Parse(dataAfterList[cont].Split(':')[1]));
                 // An element never run before is treated as due. Now is substituted so the parse
                 // below succeeds, which makes the interval about 0.
                 if (lastExectList[cont] == "")
                 {
 
-                    lastExectList[cont] = DateTime.Now.ToString(cm.DEFAULT_TIMESTAMP_FORMAT);
+                    lastExectList[cont] = DateTime.Now.ToString(cm.DEFAULT_TIMESTAMP_FORMAT, CultureInfo.InvariantCulture);
                     synchronizeElement = true;
                 }
 
@@ -506,8 +506,8 @@ namespace BLAM.Core
                     guidList.Add(numCont.ToString(), resultSet.GetString(0));
                     numCont += 1;
                 }
+                resultSet.Close();
             }
-            resultSet.Close();
             return guidList;
         }
 
@@ -518,10 +518,11 @@ namespace BLAM.Core
         /// </summary>
         private bool SyncInstance(string guid, DatabaseManager dbm, string createBaselineToType)
         {
+            IDbConnection conn = null;
             try
             {
                 cm.logger.log("DEBUG", $"start SyncInstance", 0);
-                IDbConnection conn = dbm.GetDatabaseConnection(cm.DB_CONNECTION_STRING);
+                conn = dbm.GetDatabaseConnection(cm.DB_CONNECTION_STRING);
                 Dictionary<string, string> packagesRelations = GetPackagesRelations(conn, guid, dbm, createBaselineToType);
                 dbm.CloseConnection(conn);
                 bool syncMS = false;
@@ -539,6 +540,7 @@ namespace BLAM.Core
             }
             catch (Exception ex)
             {
+                dbm.CloseConnection(conn);
                 cm.logger.log("ERROR", "SyncInstance-Exception: " + ex, 0);
                 throw new Exception();
             }
@@ -556,7 +558,7 @@ namespace BLAM.Core
                 // Days = 1 a check the next day at 09:30 sees an interval of about 1.02 and
                 // qualifies.
                 DateTime timestampMinutes = new DateTime(lastExecution.Year, lastExecution.Month, lastExecution.Day, lastExecution.Hour, 0, 0);
-                string timeReportSync = timestampMinutes.ToString(cm.DEFAULT_TIMESTAMP_FORMAT);
+                string timeReportSync = timestampMinutes.ToString(cm.DEFAULT_TIMESTAMP_FORMAT, CultureInfo.InvariantCulture);
                 conn = dbm.GetDatabaseConnection(cm.DB_CONNECTION_STRING);
                 string query = "UPDATE t_objectproperties SET Value = '" + timeReportSync.Replace("'", "''") + "' WHERE Property = 'Last execution at' AND Object_ID = (SELECT Object_ID FROM t_object WHERE ea_guid = '" + ea_guid?.Replace("'", "''") + "')";
                 dbm.ExecuteNonQueryMethods(conn, query);

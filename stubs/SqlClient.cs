@@ -17,5 +17,15 @@ namespace Microsoft.Data.SqlClient
         public SqlCommand(string commandText, SqlConnection connection) : base(commandText, connection)
         {
         }
+
+        // SQL Server's client refuses a command without text, where SQLite returns an empty reader.
+        public new SqliteDataReader ExecuteReader()
+        {
+            if (string.IsNullOrEmpty(CommandText))
+            {
+                throw new System.InvalidOperationException("SqlCommand: the command has no text");
+            }
+            return base.ExecuteReader();
+        }
     }
 }

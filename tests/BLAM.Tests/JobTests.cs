@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -108,13 +109,23 @@ namespace BLAM.Tests
             AddElement(2, "Children of packages linked to this element", "Days", "1", currentHour, "", "Any", "Any", 12);
             Sql("INSERT INTO t_package (Parent_ID, ea_guid) VALUES (12, 'child-1'), (12, 'child-2'), (99, 'other')");
 
-            bla.GetGUIDsToSync(dbm);
+            // A culture whose date separator is not '/' must still read and write the timestamps.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                bla.GetGUIDsToSync(dbm);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             List<string> guids = Read(cm.MQ_BASELINE_QUEUE_NAME, 5);
             guids.Sort();
             Assert.Equal(new[] { "child-1", "child-2", "object-10", "object-11" }, guids);
             DateTime now = DateTime.Now;
-            Assert.Equal(new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0).ToString(cm.DEFAULT_TIMESTAMP_FORMAT), LastExecution(1));
+            Assert.Equal(new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0).ToString(cm.DEFAULT_TIMESTAMP_FORMAT, CultureInfo.InvariantCulture), LastExecution(1));
         }
 
         [Fact]
@@ -155,17 +166,19 @@ namespace BLAM.Tests
         }
 
         [Fact]
-        public void ABadStartTimeSkipsOnlyItsOwnElement()
+        public void ABadElementSkipsOnlyItselfAndAOneDigitTimeIsRead()
         {
             Start();
             cm.LICENSED = true;
             AddElement(1, "Packages linked to this element", "Days", "1", "25:00", "", "Any", "Any", 10);
-            AddElement(2, "Packages linked to this element", "Days", "1", "9:05", "", "Any", "Any", 11);
-            AddElement(3, "Packages linked to this element", "Days", "1", currentHour, "", "Any", "Any", 12);
+            // The regex accepts one digit for the hour or the minutes, as in "9:05" or "17:0".
+            AddElement(2, "Packages linked to this element", "Days", "1", DateTime.Now.Hour + ":0", "", "Any", "Any", 11);
+            AddElement(3, "No such mode", "Days", "1", currentHour, "", "Any", "Any", 12);
+            AddElement(4, "Packages linked to this element", "Days", "1", currentHour, "", "Any", "Any", 13);
 
             bla.GetGUIDsToSync(dbm);
 
-            Assert.Equal(new[] { "object-12" }, Read(cm.MQ_BASELINE_QUEUE_NAME, 2));
+            Assert.Equal(new[] { "object-11", "object-13" }, Read(cm.MQ_BASELINE_QUEUE_NAME, 3));
         }
 
         [Fact]
