@@ -226,15 +226,15 @@ namespace BLAM.Core
                 {
                     while (resultSet.Read())
                     {
-                        bool isValid = false;
+                        bool isInvalid = false;
                         // Ordinal 5 is execDataAfter, following the SELECT order. Both "9:05" and
                         // "23:59" match, while "24:00" does not. A mismatch skips only its own row.
                         if (!Regex.IsMatch(resultSet.GetString(5), @"^(2[0-3]|[01]?[0-9]):([0-5]?[0-9])$", RegexOptions.ECMAScript))
                         {
-                            isValid = true;
+                            isInvalid = true;
                             cm.logger.log("ERROR", "The option 'Execute only after' for " + resultSet.GetString(8) + " element is not a valid format. Expected (HH:mm) 24-hour format", 0);
                         }
-                        if (!isValid)
+                        if (!isInvalid)
                         {
                             //create list of the main config attributes
                             createBaselineTo = resultSet.GetValue(resultSet.GetOrdinal("CreateBaselineTo")).ToString();
@@ -615,15 +615,15 @@ namespace BLAM.Core
                                 // open reader while the deletes run.
                                 using (IDbConnection conn = dbm.GetDatabaseConnection(cm.DB_CONNECTION_STRING))
                                 {
-                                    DateTime currentDate;
-                                    currentDate = dataReadTop.Date;
+                                    DateTime snapshotDate;
+                                    snapshotDate = dataReadTop.Date;
                                     DateTime dayToDeleteSnapshotDate;
                                     dayToDeleteSnapshotDate = DateTime.Now;
                                     // With days = 30 on 10 June, the cutoff is 11 May, and
                                     // snapshots dated before 11 May are deleted. The comparison
                                     // uses calendar dates only.
                                     dayToDeleteSnapshotDate = dayToDeleteSnapshotDate.AddDays(-days);
-                                    if (currentDate < dayToDeleteSnapshotDate.Date)
+                                    if (snapshotDate < dayToDeleteSnapshotDate.Date)
                                     {
                                         string queryDeleteFromSnapshot;
                                         queryDeleteFromSnapshot = "DELETE FROM t_snapshot WHERE ElementID = @ElementID";
